@@ -35,6 +35,6 @@ public class ConfigTests
     [InlineData("null", "CONFIG")]
     public void BadConfigIsRefused(string json, string code)
     {
-        Assert.Equal(code, Assert.Throws<UpdateException>(() => Load(json)).Code);
+        Assert.Equal(code, Signing.Refused(() => Load(json)));
     }
 }

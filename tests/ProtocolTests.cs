@@ -5,14 +5,10 @@ namespace Obdatra.Launcher.Engine.Tests;
 
 public class TrustPolicyTests
 {
-    private static readonly byte[] Bytes = Encoding.UTF8.GetBytes(PolicyJson);
-
-    private static string Refused(Func<object> verify) => Assert.Throws<UpdateException>(verify).Code;
-
     [Fact]
     public void RootSignedPolicyGivesKeysOriginsAndLimits()
     {
-        var policy = Policy(Bytes);
+        var policy = Policy(PolicyBytes);
 
         Assert.Equal(5, policy.Sequence);
         Assert.Equal(["rel", "man", "old"], policy.ReleaseKeys.Select(k => k.KeyId));
@@ -26,9 +22,9 @@ public class TrustPolicyTests
     {
         var changed = Encoding.UTF8.GetBytes(PolicyJson.Replace("\"sequence\":5", "\"sequence\":9"));
         Assert.Equal("SIGNATURE_VERIFY", Refused(() => Protocol.VerifyTrustPolicy(
-            changed, Envelope(Root, "root-1", Bytes), "root-1", RootPem, 0, false, Now)));
+            changed, Envelope(Root, "root-1", PolicyBytes), "root-1", RootPem, 0, false, Now)));
         Assert.Equal("SIGNATURE_KEY", Refused(() => Protocol.VerifyTrustPolicy(
-            Bytes, Envelope(Root, "root-2", Bytes), "root-1", RootPem, 0, false, Now)));
+            PolicyBytes, Envelope(Root, "root-2", PolicyBytes), "root-1", RootPem, 0, false, Now)));
     }
 
     [Theory]
@@ -78,7 +74,7 @@ public class PointerTests
     [InlineData("rel", "windows-x64", 8, "POINTER_ROLLBACK")]
     public void BadPointerIsRefused(string signer, string platform, long previousSequence, string code)
     {
-        Assert.Equal(code, Assert.Throws<UpdateException>(() => Pointer(signer, platform, Hash('c'), previousSequence)).Code);
+        Assert.Equal(code, Refused(() => Pointer(signer, platform, Hash('c'), previousSequence)));
     }
 }
 
@@ -101,9 +97,9 @@ public class ManifestTests
     [Fact]
     public void ManifestMustBeTheOneThePointerAndHistoryName()
     {
-        Assert.Equal("MANIFEST_POINTER", Assert.Throws<UpdateException>(() => Manifest(ManifestJson, pointedId: Hash('c'))).Code);
+        Assert.Equal("MANIFEST_POINTER", Refused(() => Manifest(ManifestJson, pointedId: Hash('c'))));
         Assert.Equal("MANIFEST_SEQUENCE_REUSE",
-            Assert.Throws<UpdateException>(() => Manifest(ManifestJson, previousSequence: 7, previousId: Hash('c'))).Code);
+            Refused(() => Manifest(ManifestJson, previousSequence: 7, previousId: Hash('c'))));
     }
 
     [Theory]
@@ -114,6 +110,6 @@ public class ManifestTests
     [InlineData("\"size\":100,", "\"size\":900,", "MANIFEST_TOTAL_SIZE")]
     public void BadManifestIsRefused(string find, string replace, string code)
     {
-        Assert.Equal(code, Assert.Throws<UpdateException>(() => Manifest(ManifestJson.Replace(find, replace))).Code);
+        Assert.Equal(code, Refused(() => Manifest(ManifestJson.Replace(find, replace))));
     }
 }

@@ -36,15 +36,21 @@ internal static class Signing
         "limits":{"maxFiles":10,"maxFileBytes":1000000,"maxTotalBytes":3000,"maxChunkBytes":1024,"minimumFreeBytes":0}}
         """;
 
+    public static readonly byte[] PolicyBytes = Encoding.UTF8.GetBytes(PolicyJson);
+
     public static TrustPolicy Policy(byte[] bytes, long previousSequence = 0, bool allowLoopback = false) =>
         Protocol.VerifyTrustPolicy(bytes, Envelope(Root, "root-1", bytes), "root-1", RootPem, previousSequence, allowLoopback, Now);
+
+    private static readonly TrustPolicy Trusted = Policy(PolicyBytes);
+
+    public static string Refused(Func<object> verify) => Assert.Throws<UpdateException>(verify).Code;
 
     public static ChannelPointer Pointer(string signer, string platform, string manifestId, long previousSequence = 0)
     {
         var bytes = Encoding.UTF8.GetBytes(
             $$"""{"protocolVersion":1,"platform":"{{platform}}","channel":"live","sequence":7,"version":"1.4.0","manifestContentId":"{{manifestId}}"}""");
         return Protocol.VerifyPointer(bytes, Envelope(Release, signer, bytes),
-            Policy(Encoding.UTF8.GetBytes(PolicyJson)), "windows-x64", "live", previousSequence, Now);
+            Trusted, "windows-x64", "live", previousSequence, Now);
     }
 
     /// <summary>A 2200-byte file in three chunks, then an unchunked 100-byte file.</summary>
@@ -65,7 +71,7 @@ internal static class Signing
     {
         var bytes = Encoding.UTF8.GetBytes(json);
         var pointer = Pointer("rel", "windows-x64", pointedId ?? Protocol.Hex(SHA256.HashData(bytes)));
-        return Protocol.VerifyManifest(bytes, Envelope(Release, "rel", bytes), Policy(Encoding.UTF8.GetBytes(PolicyJson)),
+        return Protocol.VerifyManifest(bytes, Envelope(Release, "rel", bytes), Trusted,
             pointer, "0.2.0", previousSequence, previousId, Now);
     }
 }
