@@ -532,14 +532,14 @@ public static partial class Protocol
     /// </summary>
     public static int CompareVersion(string a, string b)
     {
-        static long[] P(string v)
+        static long[] Parts(string v)
         {
             var m = SemverRe().Match(v);
             return m.Success ? [long.Parse(m.Groups[1].Value), long.Parse(m.Groups[2].Value), long.Parse(m.Groups[3].Value)] : [0, 0, 0];
         }
 
-        var av = P(a);
-        var bv = P(b);
+        var av = Parts(a);
+        var bv = Parts(b);
         for (var i = 0; i < 3; i++)
         {
             if (av[i] != bv[i])
