@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json;
 namespace Obdatra.Launcher.Engine
 {
     public sealed record KeyRecord(string KeyId, string PublicKeyPem, DateTimeOffset NotBefore, DateTimeOffset NotAfter, string[] Roles);
